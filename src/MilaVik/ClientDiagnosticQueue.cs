@@ -8,7 +8,7 @@ internal static class ClientDiagnosticQueue
     private static readonly string QueuePath = Path.Combine(OfficeIdentity.DirectoryFor(OfficeIdentity.Current.OfficeId), "diagnostics-queue.jsonl");
     public static void Append(ClientDiagnosticEvent item)
     {
-        try { lock (Sync) { Directory.CreateDirectory(Path.GetDirectoryName(QueuePath)!); File.AppendAllText(QueuePath, JsonSerializer.Serialize(item) + Environment.NewLine, Encoding.UTF8); var lines = File.ReadAllLines(QueuePath, Encoding.UTF8); if (lines.Length > 500) File.WriteAllLines(QueuePath, lines[^500..], Encoding.UTF8); } } catch { }
+        try { lock (Sync) { Directory.CreateDirectory(Path.GetDirectoryName(QueuePath)!); File.AppendAllText(QueuePath, JsonSerializer.Serialize(item) + Environment.NewLine, Encoding.UTF8); var lines = File.ReadAllLines(QueuePath, Encoding.UTF8); if (lines.Length > 500) File.WriteAllLines(QueuePath, lines.Skip(lines.Length - 500), Encoding.UTF8); } } catch { }
     }
     public static ClientDiagnosticEvent[] Read(int count)
     {
@@ -38,4 +38,12 @@ internal static class ClientDiagnosticQueue
         }
         catch { }
     }
+}
+
+sealed class ClientDiagnosticEvent
+{
+    public string CreatedAt { get; set; } = "";
+    public string SessionId { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string Message { get; set; } = "";
 }

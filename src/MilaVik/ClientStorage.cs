@@ -46,3 +46,17 @@ static class ClientStorage
         if (File.Exists(AuthFilePath)) File.Delete(AuthFilePath);
     }
 }
+
+sealed class AuthState
+{
+    public string DeviceId { get; set; } = "";
+    public string DeviceName { get; set; } = "";
+    public string Token { get; set; } = "";
+    public string EmployeeName { get; set; } = "";
+    public string PendingPhone { get; set; } = "";
+    public DateTime? SmsExpiresAtUtc { get; set; }
+    public string LocalRdpUser { get; set; } = "";
+    public string LocalRdpPassword { get; set; } = "";
+    public string LocalRdpEmployeeId { get; set; } = "";
+    public int LocalRdpPort { get; set; }
+}

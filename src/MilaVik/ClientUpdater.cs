@@ -62,8 +62,8 @@ static class ClientUpdater
                 using var response = await http.GetAsync(DownloadUri(api, manifest), HttpCompletionOption.ResponseHeadersRead, downloadTimeout.Token);
                 ClientLogger.Write("UPDATE_DOWNLOAD_HTTP", "status=" + (int)response.StatusCode + "; contentLength=" + response.Content.Headers.ContentLength);
                 response.EnsureSuccessStatusCode();
-                await using var input = await response.Content.ReadAsStreamAsync(downloadTimeout.Token);
-                await using var output = new FileStream(downloaded, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                using var input = await response.Content.ReadAsStreamAsync(downloadTimeout.Token);
+                using var output = new FileStream(downloaded, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 var buffer = new byte[64 * 1024];
                 long total = 0;
                 var progress = Stopwatch.StartNew();
@@ -86,7 +86,7 @@ static class ClientUpdater
 
             var file = new FileInfo(downloaded);
             if (file.Length != manifest.Size) throw new InvalidDataException("Размер загруженного клиента не совпал.");
-            await using (var stream = File.OpenRead(downloaded))
+            using (var stream = File.OpenRead(downloaded))
             {
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken)).ToLowerInvariant();
                 if (!hash.Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Контрольная сумма загруженного клиента не совпала.");
@@ -97,7 +97,7 @@ static class ClientUpdater
             ClientLogger.Write("UPDATE_VERIFIED", "Размер, SHA256 и офис проверены; version=" + manifest.LatestVersion);
 
             stage = "start-helper";
-            var current = Environment.ProcessPath!;
+            var current = Application.ExecutablePath;
             var managed = Path.Combine(OfficeIdentity.DirectoryFor(OfficeIdentity.Current.OfficeId), "App", manifest.FileName);
             var start = new ProcessStartInfo(downloaded) { UseShellExecute = true };
             start.ArgumentList.Add("--apply-update");
@@ -130,7 +130,7 @@ static class ClientUpdater
             catch (ArgumentException) { }
 
             ClientLogger.Write("UPDATE_PARENT_EXITED", "Предыдущий клиент завершён");
-            var source = Environment.ProcessPath!;
+            var source = Application.ExecutablePath;
             var target = Path.GetFullPath(args[1]);
             var managed = Path.GetFullPath(args[3]);
             try
@@ -178,4 +178,18 @@ static class ClientUpdater
         http.DefaultRequestHeaders.Add("X-MilaVik-Version", GalrarelApiClient.ClientVersion);
         http.DefaultRequestHeaders.UserAgent.ParseAdd("MilaVik/" + GalrarelApiClient.ClientVersion);
     }
+}
+
+internal sealed class ClientUpdateManifest
+{
+    public string OfficeId { get; set; } = "";
+    public string LatestVersion { get; set; } = "";
+    public string MinimumVersion { get; set; } = "";
+    public string UpdateMode { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+    public string DownloadUrl { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public long Size { get; set; }
+    public int Protocol { get; set; }
+    public bool UpdateRequired { get; set; }
 }

@@ -24,7 +24,7 @@ internal sealed class GalrarelApiClient : IDisposable
         get
         {
             string infoVersion = System.Diagnostics.FileVersionInfo
-                .GetVersionInfo(Environment.ProcessPath!).ProductVersion ?? "0.0.0";
+                .GetVersionInfo(Application.ExecutablePath).ProductVersion ?? "0.0.0";
             return ClientProtocol.TryParseVersion(infoVersion, out Version version)
                 ? version.ToString(3) : "0.0.0";
         }
@@ -122,7 +122,7 @@ internal sealed class GalrarelApiClient : IDisposable
             }
             catch (HttpRequestException ex)
             {
-                ClientLogger.Write("HTTP_CONNECTION_FAILED", $"url={fullUrl}; reason={ex.HttpRequestError}; {ex.Message}", null, DateTime.UtcNow - started);
+                ClientLogger.Write("HTTP_CONNECTION_FAILED", $"url={fullUrl}; {ex.Message}", null, DateTime.UtcNow - started);
                 throw new ApiException("SERVER_UNAVAILABLE", "Нет связи с сервером авторизации: " + ex.Message);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
