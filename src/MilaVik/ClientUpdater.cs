@@ -125,7 +125,8 @@ static class ClientUpdater
             try
             {
                 using var parent = Process.GetProcessById(parentProcessId);
-                if (!parent.WaitForExit(30000)) throw new IOException("Предыдущий клиент не завершился за 30 секунд.");
+                // Polled: under Mono, WaitForExit returns at once for a process that this one did not start.
+                if (!SpinWait.SpinUntil(() => parent.HasExited, 30000)) throw new IOException("Предыдущий клиент не завершился за 30 секунд.");
             }
             catch (ArgumentException) { }
 
