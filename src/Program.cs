@@ -33,13 +33,20 @@ static class Program
 
         ApplicationConfiguration.Initialize();
         var form = new Form1();
+        ListenForActivation(instance, form);
+        Application.Run(form);
+        return 0;
+    }
+
+    /// <summary>
+    /// Each Set of the instance's event, made by a second start of this office's client, brings
+    /// the running window back on its own thread.
+    /// </summary>
+    internal static void ListenForActivation(ClientInstance instance, Form1 form) =>
         ThreadPool.RegisterWaitForSingleObject(
             instance.Signal,
             (_, _) => form.BeginInvoke(new Action(async () => await form.ActivateExistingInstanceAsync())),
             null,
             Timeout.Infinite,
             false);
-        Application.Run(form);
-        return 0;
-    }
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using Polyfills;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -12,7 +11,7 @@ namespace MilaVik.Tests;
 /// </summary>
 static class TestEnvironment
 {
-    public const string OfficeId = "6c0e7a52-3d1b-4f8e-9a47-2b5d8c1e0f93";
+    public const string OfficeId = "9d3f6a2b-71c4-4e8a-b5d0-3c2e1f4a7b86";
     public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "milavik-tests-" + Guid.NewGuid().ToString("N"));
     public static string OfficeDirectory => OfficeIdentity.DirectoryFor(OfficeId);

@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using System.Reflection;
+
+namespace MilaVik.Tests;
+
+/// <summary>
+/// A real Form1 on the tests' one UI thread, driven through its controls as a user drives it.
+/// </summary>
+sealed class ClientWindow : IDisposable
+{
+    private static readonly Control UiThread = StartUiThread();
+
+    public Form1 Form { get; }
+
+    public ClientWindow() => Form = Ui(() =>
+    {
+        var form = new Form1();
+        form.Show();
+        return form;
+    });
+
+    public static T Ui<T>(Func<T> action) => (T)UiThread.Invoke(action);
+
+    public static void Ui(Action action) => UiThread.Invoke(action);
+
+    /// <summary>The texts of all visible controls, one a line.</summary>
+    public string Text => Ui(() => string.Join("\n", Visible(Form).Select(control => control.Text)));
+
+    public string WaitFor(string text, int seconds = 20)
+    {
+        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(seconds); Thread.Sleep(100))
+            if (Text.Contains(text)) return Text;
+        throw new TimeoutException("No «" + text + "» in the window:\n" + Text);
+    }
+
+    /// <summary>Types into the index-th visible text box.</summary>
+    public void Type(int index, string text) => Ui(() => Visible(Form).OfType<TextBox>().ElementAt(index).Text = text);
+
+    public string TextBox(int index) => Ui(() => Visible(Form).OfType<TextBox>().ElementAt(index).Text);
+
+    public void Click(string text) => Ui(() =>
+    {
+        var control = Visible(Form).Single(c => c.Text == text && c is Button or LinkLabel);
+        if (control is Button button) button.PerformClick();
+        else typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(control, [new LinkLabelLinkClickedEventArgs(((LinkLabel)control).Links[0])]);
+    });
+
+    /// <summary>Clicks an item of the tray icon's menu.</summary>
+    public void ClickTray(string text) => Ui(() =>
+    {
+        var tray = (NotifyIcon)typeof(Form1).GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!;
+        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick();
+    });
+
+    public void Dispose() => Ui(() =>
+    {
+        Form.Close();
+        Form.Dispose();
+    });
+
+    private static IEnumerable<Control> Visible(Control parent) =>
+        parent.Controls.Cast<Control>().Where(c => c.Visible).SelectMany(c => new[] { c }.Concat(Visible(c)));
+
+    private static Control StartUiThread()
+    {
+        var ready = new ManualResetEventSlim();
+        Control? control = null;
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            _ = control.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control!;
+    }
+}
