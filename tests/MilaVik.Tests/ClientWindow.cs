@@ -46,6 +46,19 @@ sealed class ClientWindow : IDisposable
             .Invoke(control, [new LinkLabelLinkClickedEventArgs(((LinkLabel)control).Links[0])]);
     });
 
+    /// <summary>Clicks a button that asks a question, then answers it in the message box.</summary>
+    public void Answer(string button, string answer)
+    {
+        UiThread.BeginInvoke(new Action(() => Click(button)));
+        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
+            if (Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.Visible)) is { } box)
+            {
+                Ui(() => Visible(box).OfType<Button>().Single(b => b.Text.Replace("&", "") == answer).PerformClick());
+                return;
+            }
+        throw new TimeoutException("No message box.");
+    }
+
     /// <summary>Clicks an item of the tray icon's menu.</summary>
     public void ClickTray(string text) => Ui(() =>
     {

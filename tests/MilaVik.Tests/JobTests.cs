@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace MilaVik.Tests;
 
 /// <summary>
@@ -21,6 +23,59 @@ public class JobTests
         server.UseOffice();
         using var window = new ClientWindow();
         Assert.Equal("MilaVik " + GalrarelApiClient.ClientVersion + " — Офис на Лесной", ClientWindow.Ui(() => window.Form.Text));
+    }
+
+    [Fact]
+    public void SecondStartBringsBackTheWindowWhichConnectsAgain()
+    {
+        using var server = new StandIn();
+        server.Enroll(AccessPhone, "Petrov-77");
+        using var window = new ClientWindow();
+        window.WaitFor("ДОСТУП ОТКРЫТ");
+        using var first = new ClientInstance(OfficeIdentity.Current.OfficeId);
+        Program.ListenForActivation(first, window.Form);
+        ClientWindow.Ui(window.Form.Hide);
+
+        using (var second = new ClientInstance(OfficeIdentity.Current.OfficeId))
+        {
+            Assert.False(second.IsPrimary);
+            second.Signal.Set();
+        }
+        server.WaitForLines("ACCESS Олег Петров", 2);
+        Assert.True(ClientWindow.Ui(() => window.Form.Visible));
+    }
+
+    [Fact]
+    public void OlderClientUpdatesItselfInPlaceAndRestarts()
+    {
+        using var server = new StandIn();
+        var client = server.Download();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "newer", "MilaVik.exe"), server.ClientFile, true);
+        using var old = Process.Start("mono", client)!;
+        try
+        {
+            Assert.True(old.WaitForExit(30000));
+            for (var wait = Stopwatch.StartNew(); !File.ReadAllText(TodaysLog).Contains("UPDATE_RESTART_STARTED | version=1.0.1; target=" + client); Thread.Sleep(200))
+                Assert.True(wait.Elapsed < TimeSpan.FromSeconds(30), File.ReadAllText(TodaysLog));
+            Assert.StartsWith("1.0.1", FileVersionInfo.GetVersionInfo(client).ProductVersion);
+        }
+        finally
+        {
+            // The restarted client runs on; it is found by its file.
+            foreach (var process in Directory.GetDirectories("/proc").Where(d => File.Exists(d + "/cmdline") && File.ReadAllText(d + "/cmdline").Contains(client)))
+                Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill();
+        }
+    }
+
+    [Fact]
+    public void RequiredUpdateThatFailedAsksForTheDownload()
+    {
+        using var server = new StandIn("--Office:MinimumVersion=99.0.0");
+        server.UseOffice();
+        using var window = new ClientWindow();
+        var text = window.WaitFor("НУЖНО ОБНОВЛЕНИЕ");
+        Assert.Contains("На сервере ещё нет сборки нужной версии.", text);
+        Assert.Contains("Скачать Windows-клиент", text);
     }
 
     [Fact]
@@ -106,5 +161,181 @@ public class JobTests
         var text = window.WaitFor("Превышено число попыток ввода SMS-кода.");
         Assert.Contains("Введите постоянный пароль", text);
         Assert.Empty(ClientStorage.Load().Token);
+    }
+
+    [Fact]
+    public void RdpModeStartsRemoteDesktopOnTheFastestServerAndGoesToTheTray()
+    {
+        using var server = new StandIn("--Office:Employees:0:RdpPassword=Stored-1");
+        server.Enroll(RdpPhone, "Lesnaya-2026");
+        using var window = new ClientWindow();
+        WaitUntil(() => !window.Form.Visible);
+        Assert.Matches("^TERMSRV/127.0.0.1:(43389|43390) asmirnova$", File.ReadAllLines(Path.Combine(TestEnvironment.DataHome, "cmdkey-credentials.txt")).Last());
+        Assert.Matches("^full address:s:127.0.0.1:(43389|43390)$", File.ReadAllLines(Path.Combine(TestEnvironment.OfficeDirectory, "MilaVik.rdp"))[0]);
+
+        window.ClickTray("Открыть Galrarel");
+        window.WaitFor("Удалённый рабочий стол запущен");
+        ClientWindow.Ui(() => window.Form.Close());
+        WaitUntil(() => !window.Form.Visible && !window.Form.IsDisposed);
+        window.ClickTray("Подключиться");
+        server.WaitForLines("ACCESS Анна Смирнова", 2);
+        window.ClickTray("Выход");
+        WaitUntil(() => window.Form.IsDisposed);
+    }
+
+    [Fact]
+    public void MissingRdpPasswordIsAskedSavedOnBothSidesAndConnects()
+    {
+        using var server = new StandIn();
+        server.Enroll(RdpPhone, "Lesnaya-2026");
+        using var window = new ClientWindow();
+        window.WaitFor("Вход на удалённый компьютер");
+        Assert.Equal(("asmirnova", ""), (window.TextBox(0), window.TextBox(1)));
+        window.Type(1, "Win-Pass1");
+        window.Click("Сохранить и подключиться");
+
+        WaitUntil(() => !window.Form.Visible);
+        server.WaitForLines("RDP LOGIN Анна Смирнова: asmirnova", 1);
+        Assert.Equal(("asmirnova", "Win-Pass1", "1001"), (ClientStorage.Load().LocalRdpUser, ClientStorage.Load().LocalRdpPassword, ClientStorage.Load().LocalRdpEmployeeId));
+    }
+
+    [Fact]
+    public void RdpLoginIsChangedFromTheServersProfile()
+    {
+        using var server = new StandIn("--Office:Employees:0:RdpPassword=Stored-1");
+        server.Enroll(RdpPhone, "Lesnaya-2026");
+        using var window = new ClientWindow();
+        WaitUntil(() => !window.Form.Visible);
+        window.ClickTray("Изменить данные RDP");
+        window.WaitFor("Изменить логин и пароль RDP");
+        window.Click("Отмена");
+        window.WaitFor("Готово к подключению");
+        window.Click("Изменить данные RDP");
+        window.WaitFor("Изменить логин и пароль RDP");
+        Assert.Equal(("asmirnova", "Stored-1"), (window.TextBox(0), window.TextBox(1)));
+        window.Type(0, "smirnova.a");
+        window.Type(1, "New-Pass2");
+        window.Click("Сохранить и подключиться");
+
+        server.WaitForLines("RDP LOGIN Анна Смирнова: smirnova.a", 1);
+        server.WaitForLines("ACCESS Анна Смирнова", 2);
+        WaitUntil(() => !window.Form.Visible);
+        Assert.Equal("New-Pass2", ClientStorage.Load().LocalRdpPassword);
+    }
+
+    [Fact]
+    public void RdpLoginChangedElsewhereIsNotOverwritten()
+    {
+        using var server = new StandIn("--Office:Employees:0:RdpPassword=Stored-1");
+        var state = server.Enroll(RdpPhone, "Lesnaya-2026");
+        using var window = new ClientWindow();
+        WaitUntil(() => !window.Form.Visible);
+        window.ClickTray("Изменить данные RDP");
+        window.WaitFor("Изменить логин и пароль RDP");
+        using (var api = new GalrarelApiClient())
+            api.SaveRdpCredentialsAsync(state.Token, "asmirnova", "Elsewhere-3", CancellationToken.None).GetAwaiter().GetResult();
+        window.Type(1, "New-Pass2");
+        window.Click("Сохранить и подключиться");
+
+        window.WaitFor("Данные RDP уже изменены на другом компьютере.");
+        window.Click("Обновить данные с сервера");
+        window.WaitFor("Изменить логин и пароль RDP");
+        Assert.Equal("Elsewhere-3", window.TextBox(1));
+    }
+
+    [Fact]
+    public void NoRdpServerAnsweringEndsInTheErrorScreen()
+    {
+        var silent = "127.0.0.1:" + StandIn.FreePort();
+        using var server = new StandIn("--Office:Employees:0:RdpPassword=Stored-1", "--Office:Employees:0:Servers:0=" + silent, "--Office:Employees:0:Servers:1=" + silent);
+        server.Enroll(RdpPhone, "Lesnaya-2026");
+        using var window = new ClientWindow();
+        var text = window.WaitFor("НЕ УДАЛОСЬ ПОДКЛЮЧИТЬСЯ");
+        Assert.Contains("Код ошибки: RDP_SERVERS_UNAVAILABLE.", text);
+    }
+
+    [Fact]
+    public void RevokedAuthorizationIsDroppedAndThePhoneStepSaysWhy()
+    {
+        using var server = new StandIn();
+        server.UseOffice();
+        ClientStorage.Save(new AuthState { DeviceId = "device", Token = "revoked-token" });
+        using var window = new ClientWindow();
+        window.WaitFor("Авторизация этого компьютера отозвана. Подтвердите телефон заново.");
+        Assert.Empty(ClientStorage.Load().Token);
+    }
+
+    [Fact]
+    public void RestartResumesThePendingPhoneAtTheCodeStep()
+    {
+        using var server = new StandIn();
+        server.UseOffice();
+        ClientStorage.Save(new AuthState { DeviceId = "device", PendingPhone = AccessPhone, SmsExpiresAtUtc = DateTime.UtcNow.AddMinutes(3) });
+        using (var window = new ClientWindow())
+            window.WaitFor("Код действует ещё 02:");
+
+        ClientStorage.Save(new AuthState { DeviceId = "device", PendingPhone = AccessPhone, SmsExpiresAtUtc = DateTime.UtcNow.AddMinutes(-1) });
+        using (var window = new ClientWindow())
+            window.WaitFor("Введите постоянный пароль, выданный администратором.");
+        Assert.Null(ClientStorage.Load().SmsExpiresAtUtc);
+    }
+
+    [Fact]
+    public void ExpiredSmsCodeSaysSoAndDropsToThePassword()
+    {
+        using var server = new StandIn("--Office:SmsLifetimeSeconds=1");
+        server.UseOffice();
+        using var window = new ClientWindow();
+        window.WaitFor("Введите номер телефона");
+        window.Type(0, AccessPhone);
+        window.Click("Получить SMS-код");
+        window.WaitFor("SMS-код истёк. Введите постоянный пароль или отправьте SMS повторно.");
+        window.Type(0, server.SmsCode(AccessPhone));
+        window.Click("Подтвердить");
+        var text = window.WaitFor("Срок действия SMS-кода истёк.");
+        Assert.Contains("Введите постоянный пароль", text);
+    }
+
+    [Fact]
+    public void DiagnosticsAreLoggedUploadedAndCopied()
+    {
+        using var server = new StandIn();
+        server.Enroll(AccessPhone, "Petrov-77");
+        using var window = new ClientWindow();
+        window.WaitFor("ДОСТУП ОТКРЫТ");
+        server.WaitForLines("DIAGNOSTIC ACCESS_ONLY_SUCCESS", 1);
+        Assert.Empty(ClientDiagnosticQueue.Read(100));
+        Assert.Contains(" | ACCESS_ONLY_SUCCESS | ", File.ReadAllText(TodaysLog));
+
+        window.Click("Диагностика");
+        window.WaitFor("Диагностика скопирована в буфер обмена.");
+        Assert.Contains("| ACCESS_ONLY_SUCCESS | Доступ открыт без запуска программ", ClientWindow.Ui(Clipboard.GetText));
+        window.Click("Логи");
+    }
+
+    [Fact]
+    public void StartOverDropsTheAuthorizationButKeepsTheLocalRdpLogin()
+    {
+        using var server = new StandIn();
+        var state = server.Enroll(AccessPhone, "Petrov-77");
+        state.LocalRdpUser = "asmirnova";
+        ClientStorage.Save(state);
+        using var window = new ClientWindow();
+        window.WaitFor("ДОСТУП ОТКРЫТ");
+        window.Answer("Начать заново", "Yes");
+
+        window.WaitFor("Введите номер телефона");
+        var after = ClientStorage.Load();
+        Assert.Equal(("", "asmirnova"), (after.Token, after.LocalRdpUser));
+        Assert.NotEqual(state.DeviceId, after.DeviceId);
+    }
+
+    private static string TodaysLog => Path.Combine(ClientLogger.LogDirectory, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+
+    private static void WaitUntil(Func<bool> condition)
+    {
+        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
+            if (ClientWindow.Ui(condition)) return;
+        throw new TimeoutException("The window did not get there.");
     }
 }

@@ -6,36 +6,10 @@ namespace MilaVik.Tests;
 public class OfficeClientTests
 {
     [Fact]
-    public void ExeStampedWithOfficeSettingsStartsAloneFromAnotherFolder()
-    {
-        var folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.DataHome, "download")).FullName;
-        var exe = Path.Combine(folder, "MilaVik.exe");
-        File.Copy(typeof(OfficeIdentity).Assembly.Location, exe, true);
-        using (var stream = new FileStream(exe, FileMode.Append))
-            ClientBootstrap.Append(stream, JsonSerializer.Serialize(OfficeIdentity.Current));
-
-        var office = JsonSerializer.Deserialize<OfficeIdentity>(ClientBootstrap.Read(exe))!;
-        Assert.Equal((TestEnvironment.OfficeId, "Тестовый офис"), (office.OfficeId, office.Name));
-        // Past the office settings, --apply-update without its arguments ends with 21.
-        Assert.Equal(21, TestEnvironment.Run("mono", exe, "--apply-update").ExitCode);
-    }
-
-    [Fact]
     public void ExeWithoutOfficeSettingsTellsTheUserWhereToGetIt()
     {
         var error = Assert.Throws<InvalidDataException>(() => ClientBootstrap.Read(typeof(OfficeIdentity).Assembly.Location));
         Assert.Equal("В клиенте отсутствуют настройки офиса. Скачайте его с сайта офиса.", error.Message);
-    }
-
-    [Fact]
-    public void SecondInstanceOfOneOfficeWakesTheFirst()
-    {
-        using var first = new ClientInstance(TestEnvironment.OfficeId);
-        using var second = new ClientInstance(TestEnvironment.OfficeId);
-        Assert.True(first.IsPrimary);
-        Assert.False(second.IsPrimary);
-        second.Signal.Set();
-        Assert.True(first.Signal.WaitOne(2000));
     }
 
     [Fact]
