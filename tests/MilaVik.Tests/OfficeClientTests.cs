@@ -13,8 +13,10 @@ public class OfficeClientTests
     }
 
     [Fact]
-    public void StorageTakesOverTheOlderClientsAuthorization()
+    public void StorageTakesOverTheOlderClientsAuthorizationWhenTheOfficeSaysSo()
     {
+        using var server = new StandIn("--Office:ImportLegacyClient=true");
+        server.UseOffice();
         var legacy = Path.Combine(TestEnvironment.DataHome, "MilaVik", "auth.json");
         Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
         File.WriteAllText(legacy, JsonSerializer.Serialize(new AuthState { Token = "legacy-token", EmployeeName = "Иванов" }));

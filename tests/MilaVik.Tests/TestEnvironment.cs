@@ -21,7 +21,7 @@ static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        OfficeIdentity.Current = new OfficeIdentity { OfficeId = OfficeId, ApiUrl = "http://127.0.0.1:9/api", Name = "Тестовый офис", ImportLegacyClient = true };
+        OfficeIdentity.Current = new OfficeIdentity { OfficeId = OfficeId, ApiUrl = "http://127.0.0.1:9/api", Name = "Тестовый офис" };
     }
 
     /// <summary>Runs a program to its end and gives its exit code and output.</summary>
