@@ -200,6 +200,19 @@ public class JobTests
     }
 
     [Fact]
+    public void RememberedRdpPasswordOfTheSameEmployeeFillsTheGapWithoutAsking()
+    {
+        using var server = new StandIn();
+        var state = server.Enroll(RdpPhone, "Lesnaya-2026");
+        (state.LocalRdpEmployeeId, state.LocalRdpUser, state.LocalRdpPassword) = ("1001", "local-user", "Local-4");
+        ClientStorage.Save(state);
+        using var window = new ClientWindow();
+        WaitUntil(() => !window.Form.Visible);
+        server.WaitForLines("RDP LOGIN Анна Смирнова: asmirnova", 1);
+        Assert.Equal(("asmirnova", "Local-4"), (ClientStorage.Load().LocalRdpUser, ClientStorage.Load().LocalRdpPassword));
+    }
+
+    [Fact]
     public void RdpLoginIsChangedFromTheServersProfile()
     {
         using var server = new StandIn("--Office:Employees:0:RdpPassword=Stored-1");
