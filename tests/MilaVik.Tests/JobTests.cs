@@ -84,9 +84,7 @@ public class JobTests
         using var server = new StandIn();
         server.UseOffice();
         using var window = new ClientWindow();
-        window.WaitFor("Введите номер телефона");
-        window.Type(0, "900765432");
-        window.Click("Получить SMS-код");
+        RequestSms(window, "900765432");
         window.WaitFor("Введите ровно 10 цифр номера телефона.");
         Assert.Empty(server.Lines("SMS"));
 
@@ -125,9 +123,7 @@ public class JobTests
         using var server = new StandIn();
         server.UseOffice();
         using var window = new ClientWindow();
-        window.WaitFor("Введите номер телефона");
-        window.Type(0, AccessPhone);
-        window.Click("Получить SMS-код");
+        RequestSms(window, AccessPhone);
         window.WaitFor("Код действует ещё");
         window.Type(0, server.SmsCode(AccessPhone));
         window.Click("Подтвердить");
@@ -145,9 +141,7 @@ public class JobTests
         using var server = new StandIn();
         server.UseOffice();
         using var window = new ClientWindow();
-        window.WaitFor("Введите номер телефона");
-        window.Type(0, AccessPhone);
-        window.Click("Получить SMS-код");
+        RequestSms(window, AccessPhone);
         window.WaitFor("Код действует ещё");
         var wrong = server.SmsCode(AccessPhone) == "000000" ? "111111" : "000000";
         for (var attempt = 1; attempt <= 2; attempt++)
@@ -299,9 +293,7 @@ public class JobTests
         using var server = new StandIn("--Office:SmsLifetimeSeconds=1");
         server.UseOffice();
         using var window = new ClientWindow();
-        window.WaitFor("Введите номер телефона");
-        window.Type(0, AccessPhone);
-        window.Click("Получить SMS-код");
+        RequestSms(window, AccessPhone);
         window.WaitFor("SMS-код истёк. Введите постоянный пароль или отправьте SMS повторно.");
         window.Type(0, server.SmsCode(AccessPhone));
         window.Click("Подтвердить");
@@ -341,6 +333,13 @@ public class JobTests
         var after = ClientStorage.Load();
         Assert.Equal(("", "asmirnova"), (after.Token, after.LocalRdpUser));
         Assert.NotEqual(state.DeviceId, after.DeviceId);
+    }
+
+    private static void RequestSms(ClientWindow window, string phone)
+    {
+        window.WaitFor("Введите номер телефона");
+        window.Type(0, phone);
+        window.Click("Получить SMS-код");
     }
 
     private static string TodaysLog => Path.Combine(ClientLogger.LogDirectory, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
