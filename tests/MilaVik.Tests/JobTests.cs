@@ -164,8 +164,8 @@ public class JobTests
         server.Enroll(RdpPhone, "Lesnaya-2026");
         using var window = new ClientWindow();
         WaitUntil(() => !window.Form.Visible);
-        Assert.Matches("^TERMSRV/127.0.0.1:(43389|43390) asmirnova$", File.ReadAllLines(Path.Combine(TestEnvironment.DataHome, "cmdkey-credentials.txt")).Last());
-        Assert.Matches("^full address:s:127.0.0.1:(43389|43390)$", File.ReadAllLines(Path.Combine(TestEnvironment.OfficeDirectory, "MilaVik.rdp"))[0]);
+        Assert.Contains(File.ReadAllLines(Path.Combine(TestEnvironment.DataHome, "cmdkey-credentials.txt")).Last(), server.RdpServers.Select(s => "TERMSRV/" + s + " asmirnova"));
+        Assert.Contains(File.ReadAllLines(Path.Combine(TestEnvironment.OfficeDirectory, "MilaVik.rdp"))[0], server.RdpServers.Select(s => "full address:s:" + s));
 
         window.ClickTray("Открыть Galrarel");
         window.WaitFor("Удалённый рабочий стол запущен");

@@ -17,6 +17,8 @@ sealed class StandIn : IDisposable
 
     public string Url { get; }
     public string ClientFile { get; }
+    /// <summary>The stand-in's two RDP hosts, on free loopback ports.</summary>
+    public string[] RdpServers { get; } = ["127.0.0.1:" + FreePort(), "127.0.0.1:" + FreePort()];
 
     public StandIn(params string[] settings)
     {
@@ -26,7 +28,8 @@ sealed class StandIn : IDisposable
         File.Copy(typeof(OfficeIdentity).Assembly.Location, ClientFile, true);
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))!);
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-        foreach (var argument in new[] { Path.Combine(TestEnvironment.Root, "stubs/GalrarelServer/bin", configuration, "net10.0/GalrarelServer.dll"), "--urls", Url, "--Office:ClientFile=" + ClientFile }.Concat(settings))
+        foreach (var argument in new[] { Path.Combine(TestEnvironment.Root, "stubs/GalrarelServer/bin", configuration, "net10.0/GalrarelServer.dll"), "--urls", Url, "--Office:ClientFile=" + ClientFile,
+            "--Office:RdpPort=" + Port(0), "--Office:RdpHostPorts:0=" + Port(0), "--Office:RdpHostPorts:1=" + Port(1), "--Office:Employees:0:Servers:1=" + RdpServers[1] }.Concat(settings))
             start.ArgumentList.Add(argument);
         _process = new Process { StartInfo = start };
         _process.OutputDataReceived += (_, e) => { lock (_output) if (e.Data != null) _output.Add(e.Data); };
@@ -34,6 +37,8 @@ sealed class StandIn : IDisposable
         _process.BeginOutputReadLine();
         WaitForLines("Galrarel stand-in:", 1);
     }
+
+    private string Port(int index) => RdpServers[index].Split(':')[1];
 
     public string[] Lines(string prefix)
     {
