@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,18 +20,7 @@ static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        OfficeIdentity.Current = new OfficeIdentity { OfficeId = OfficeId, ApiUrl = "http://127.0.0.1:9/api", Name = "Тестовый офис" };
-    }
-
-    /// <summary>Runs a program to its end and gives its exit code and output.</summary>
-    public static (int ExitCode, string Output) Run(string file, params string[] arguments)
-    {
-        var start = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true };
-        foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEnd();
-        if (!process.WaitForExit(60000)) process.Kill();
-        return (process.ExitCode, output);
+        OfficeIdentity.Current = new OfficeIdentity { OfficeId = OfficeId };
     }
 
     private static string FindRoot(string directory) =>
