@@ -61,9 +61,10 @@ public class JobTests
         }
         finally
         {
-            // The restarted client runs on; it is found by its file.
-            foreach (var process in Directory.GetDirectories("/proc").Where(d => File.Exists(d + "/cmdline") && File.ReadAllText(d + "/cmdline").Contains(client)))
-                Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill();
+            // The restarted client runs on; it is found by its file. A process that ends meanwhile is skipped.
+            foreach (var process in Directory.GetDirectories("/proc"))
+                try { if (File.ReadAllText(process + "/cmdline").Contains(client)) Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill(); }
+                catch (Exception) { }
         }
     }
 

@@ -8,7 +8,7 @@ public class OfficeClientTests
     [Fact]
     public void ExeWithoutOfficeSettingsTellsTheUserWhereToGetIt()
     {
-        var error = Assert.Throws<InvalidDataException>(() => ClientBootstrap.Read(typeof(OfficeIdentity).Assembly.Location));
+        var error = Assert.Throws<InvalidDataException>(() => ClientBootstrap.Read(TestEnvironment.ClientExe));
         Assert.Equal("В клиенте отсутствуют настройки офиса. Скачайте его с сайта офиса.", error.Message);
     }
 

@@ -25,7 +25,7 @@ sealed class StandIn : IDisposable
         var port = FreePort();
         Url = "http://127.0.0.1:" + port;
         ClientFile = Path.Combine(Directory.CreateDirectory(Path.Combine(TestEnvironment.DataHome, "served-" + port)).FullName, "MilaVik.exe");
-        File.Copy(typeof(OfficeIdentity).Assembly.Location, ClientFile, true);
+        File.Copy(TestEnvironment.ClientExe, ClientFile, true);
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))!);
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         foreach (var argument in new[] { Path.Combine(TestEnvironment.Root, "stubs/GalrarelServer/bin", configuration, "net10.0/GalrarelServer.dll"), "--urls", Url, "--Office:ClientFile=" + ClientFile,

@@ -14,6 +14,8 @@ static class TestEnvironment
     public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "milavik-tests-" + Guid.NewGuid().ToString("N"));
     public static string OfficeDirectory => OfficeIdentity.DirectoryFor(OfficeId);
+    /// <summary>The built client beside the tests, not the runner's shadow copy of it.</summary>
+    public static string ClientExe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MilaVik.exe");
 
     [ModuleInitializer]
     internal static void Initialize()
