@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 
 namespace MilaVik.Tests;
@@ -26,11 +25,10 @@ sealed class ClientWindow : IDisposable
     /// <summary>The texts of all visible controls, one a line.</summary>
     public string Text => Ui(() => string.Join("\n", Visible(Form).Select(control => control.Text)));
 
-    public string WaitFor(string text, int seconds = 20)
+    public string WaitFor(string text)
     {
-        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(seconds); Thread.Sleep(100))
-            if (Text.Contains(text)) return Text;
-        throw new TimeoutException("No «" + text + "» in the window:\n" + Text);
+        TestEnvironment.Poll(() => Text.Contains(text), () => "No «" + text + "» in the window:\n" + Text);
+        return Text;
     }
 
     /// <summary>Types into the index-th visible text box.</summary>
@@ -50,13 +48,9 @@ sealed class ClientWindow : IDisposable
     public void Answer(string button, string answer)
     {
         UiThread.BeginInvoke(new Action(() => Click(button)));
-        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
-            if (Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.Visible)) is { } box)
-            {
-                Ui(() => Visible(box).OfType<Button>().Single(b => b.Text.Replace("&", "") == answer).PerformClick());
-                return;
-            }
-        throw new TimeoutException("No message box.");
+        Form? box = null;
+        TestEnvironment.Poll(() => (box = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.Visible))) != null, () => "No message box.");
+        Ui(() => Visible(box!).OfType<Button>().Single(b => b.Text.Replace("&", "") == answer).PerformClick());
     }
 
     /// <summary>Clicks an item of the tray icon's menu.</summary>

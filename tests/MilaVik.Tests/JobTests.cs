@@ -55,8 +55,7 @@ public class JobTests
         try
         {
             Assert.True(old.WaitForExit(30000));
-            for (var wait = Stopwatch.StartNew(); !File.ReadAllText(TodaysLog).Contains("UPDATE_RESTART_STARTED | version=1.0.1; target=" + client); Thread.Sleep(200))
-                Assert.True(wait.Elapsed < TimeSpan.FromSeconds(30), File.ReadAllText(TodaysLog));
+            TestEnvironment.Poll(() => File.ReadAllText(TodaysLog).Contains("UPDATE_RESTART_STARTED | version=1.0.1; target=" + client), () => File.ReadAllText(TodaysLog), 30);
             Assert.StartsWith("1.0.1", FileVersionInfo.GetVersionInfo(client).ProductVersion);
         }
         finally
@@ -191,7 +190,8 @@ public class JobTests
 
         WaitUntil(() => !window.Form.Visible);
         server.WaitForLines("RDP LOGIN Анна Смирнова: asmirnova", 1);
-        Assert.Equal(("asmirnova", "Win-Pass1", "1001"), (ClientStorage.Load().LocalRdpUser, ClientStorage.Load().LocalRdpPassword, ClientStorage.Load().LocalRdpEmployeeId));
+        var saved = ClientStorage.Load();
+        Assert.Equal(("asmirnova", "Win-Pass1", "1001"), (saved.LocalRdpUser, saved.LocalRdpPassword, saved.LocalRdpEmployeeId));
     }
 
     [Fact]
@@ -204,7 +204,8 @@ public class JobTests
         using var window = new ClientWindow();
         WaitUntil(() => !window.Form.Visible);
         server.WaitForLines("RDP LOGIN Анна Смирнова: asmirnova", 1);
-        Assert.Equal(("asmirnova", "Local-4"), (ClientStorage.Load().LocalRdpUser, ClientStorage.Load().LocalRdpPassword));
+        var saved = ClientStorage.Load();
+        Assert.Equal(("asmirnova", "Local-4"), (saved.LocalRdpUser, saved.LocalRdpPassword));
     }
 
     [Fact]
@@ -345,10 +346,6 @@ public class JobTests
 
     private static string TodaysLog => Path.Combine(ClientLogger.LogDirectory, DateTime.Now.ToString("yyyy-MM-dd") + ".log");
 
-    private static void WaitUntil(Func<bool> condition)
-    {
-        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
-            if (ClientWindow.Ui(condition)) return;
-        throw new TimeoutException("The window did not get there.");
-    }
+    private static void WaitUntil(Func<bool> condition) =>
+        TestEnvironment.Poll(() => ClientWindow.Ui(condition), () => "The window did not get there.");
 }

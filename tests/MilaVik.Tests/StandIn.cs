@@ -47,10 +47,9 @@ sealed class StandIn : IDisposable
 
     public string[] WaitForLines(string prefix, int count)
     {
-        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
-            if (Lines(prefix).Length >= count) return Lines(prefix);
-            else if (_process.HasExited) break;
-        lock (_output) throw new TimeoutException("No " + prefix + " in: " + string.Join("\n", _output));
+        string Failure() { lock (_output) return "No " + prefix + " in: " + string.Join("\n", _output); }
+        TestEnvironment.Poll(() => Lines(prefix).Length >= count || _process.HasExited, Failure);
+        return Lines(prefix).Length >= count ? Lines(prefix) : throw new TimeoutException(Failure());
     }
 
     /// <summary>The code of the last SMS to that phone, as the stand-in prints it.</summary>

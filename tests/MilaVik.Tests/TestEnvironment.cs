@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,6 +24,13 @@ static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         OfficeIdentity.Current = new OfficeIdentity { OfficeId = OfficeId };
+    }
+
+    /// <summary>Polls until done; past the given seconds it fails with what failure tells.</summary>
+    public static void Poll(Func<bool> done, Func<string> failure, int seconds = 20)
+    {
+        for (var wait = Stopwatch.StartNew(); !done(); Thread.Sleep(100))
+            if (wait.Elapsed > TimeSpan.FromSeconds(seconds)) throw new TimeoutException(failure());
     }
 
     private static string FindRoot(string directory) =>
