@@ -77,5 +77,4 @@ sealed class RdpCredentialsResult
 
 sealed class DiagnosticsResult
 {
-    public int Accepted { get; set; }
 }

@@ -963,8 +963,8 @@ public partial class Form1
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            var result = await _api.UploadDiagnosticsAsync(_authState.Token, batch, timeout.Token);
-            ClientDiagnosticQueue.Acknowledge(result.Accepted);
+            await _api.UploadDiagnosticsAsync(_authState.Token, batch, timeout.Token);
+            ClientDiagnosticQueue.Acknowledge(batch.Length);
         }
         catch (Exception ex)
         {
