@@ -815,8 +815,8 @@ public partial class Form1
     }
 
     /// <summary>
-    /// Resets spacing changed by the RDP form and clears the content area, disposing nothing but
-    /// dropping references to old controls.
+    /// Resets spacing changed by the RDP form and clears the content area, disposing the old
+    /// controls.
     /// </summary>
     private void SetCard(string caption, string title, string description)
     {
@@ -825,7 +825,12 @@ public partial class Form1
         _stepCaption.Height = 28;
         _titleLabel.Height = 48;
         _descriptionLabel.Height = 55;
+        var oldControls = _contentPanel.Controls.Cast<Control>().ToArray();
         _contentPanel.Controls.Clear();
+        foreach (var control in oldControls)
+        {
+            control.Dispose();
+        }
         _statusLabel.Visible = false;
         _stepCaption.Text = caption;
         _titleLabel.Text = title;

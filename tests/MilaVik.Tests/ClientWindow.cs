@@ -36,6 +36,9 @@ sealed class ClientWindow : IDisposable
 
     public string TextBox(int index) => Ui(() => Visible(Form).OfType<TextBox>().ElementAt(index).Text);
 
+    /// <summary>The visible controls as they stand now.</summary>
+    public Control[] Controls => Ui(() => Visible(Form).ToArray());
+
     public void Click(string text) => Ui(() =>
     {
         var control = Visible(Form).Single(c => c.Text == text && c is Button or LinkLabel);

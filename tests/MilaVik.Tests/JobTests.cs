@@ -89,8 +89,10 @@ public class JobTests
         Assert.Empty(server.Lines("SMS"));
 
         window.Type(0, AccessPhone);
+        var phoneStep = window.Controls;
         window.Click("Получить SMS-код");
         window.WaitFor("Код действует ещё 04:");
+        Assert.True(phoneStep.OfType<TextBox>().Single().IsDisposed);
         server.SmsCode(AccessPhone);
         window.Click("Отправить повторно");
         window.WaitFor("Новый код отправлен на номер +7 (900) 765-43-21");
