@@ -45,6 +45,10 @@ public partial class Form1 : Form
     private bool _editRequested;
     private bool _editingCredentials;
     private bool _savingCredentials;
+    /// <summary>
+    /// Set while a code or password check runs, so Enter pressed again does not start a second one.
+    /// </summary>
+    private bool _enrolling;
     private bool _startupReady;
     private ConnectResult? _lastProfile;
     /// <summary>
@@ -557,6 +561,11 @@ public partial class Form1 : Form
     /// </summary>
     private async Task EnrollAsync(Button? confirmButton = null)
     {
+        if (_enrolling)
+        {
+            return;
+        }
+
         var password = _codeTextBox?.Text.Trim() ?? "";
         if (password.Length is < 1 or > 16)
         {
@@ -577,6 +586,7 @@ public partial class Form1 : Form
 
         try
         {
+            _enrolling = true;
             _operationCancellation = new CancellationTokenSource();
             var result = await _api.EnrollAsync(
                 _authState.PendingPhone,
@@ -618,6 +628,7 @@ public partial class Form1 : Form
         }
         finally
         {
+            _enrolling = false;
             // A successful enroll rebuilds the card through RunConnectionAsync, disposing the
             // button; only a surviving button is reset.
             if (confirmButton is not null && !confirmButton.IsDisposed)

@@ -39,6 +39,14 @@ sealed class ClientWindow : IDisposable
     /// <summary>The visible controls as they stand now.</summary>
     public Control[] Controls => Ui(() => Visible(Form).ToArray());
 
+    /// <summary>Presses Enter the given times in the first visible text box, all in one go.</summary>
+    public void PressEnter(int times) => Ui(() =>
+    {
+        var box = Visible(Form).OfType<TextBox>().First();
+        for (var press = 0; press < times; press++)
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, [new KeyEventArgs(Keys.Enter)]);
+    });
+
     public void Click(string text) => Ui(() =>
     {
         var control = Visible(Form).Single(c => c.Text == text && c is Button or LinkLabel);

@@ -117,6 +117,11 @@ public class JobTests
         window.Click("Получить SMS-код");
         window.WaitFor("Код действует ещё");
         server.SmsCode(AccessPhone);
+
+        window.Type(0, "Petrov-77");
+        window.PressEnter(2);
+        window.WaitFor("ДОСТУП ОТКРЫТ");
+        Assert.Single(server.Lines("ENROLL"));
     }
 
     [Fact]
