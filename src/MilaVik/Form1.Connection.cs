@@ -724,7 +724,7 @@ public partial class Form1
                 profile.RdpUser,
                 profile.RdpPassword);
             AddDiagnostic("CREDENTIAL_WRITE_SUCCESS", "targets=" + string.Join(",", credentialTargets));
-            var rdp = RdpService.Launch(best.Server, best.Port, profile.RdpUser);
+            using var rdp = RdpService.Launch(best.Server, best.Port, profile.RdpUser);
             _hasRdpLaunched = true;
             AddDiagnostic("RDP_PROCESS_STARTED", "server=" + best.Server + ":" + best.Port + "; pid=" + rdp.Id);
             // Short wait so an mstsc that exits at once (bad arguments, missing target) is
