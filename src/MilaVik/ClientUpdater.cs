@@ -174,9 +174,9 @@ static class ClientUpdater
 
     private static void AddHeaders(HttpClient http)
     {
-        http.DefaultRequestHeaders.Add("X-Galrarel-Office", OfficeIdentity.Current.OfficeId);
-        http.DefaultRequestHeaders.Add("X-Galrarel-Protocol", ClientProtocol.Current.ToString());
-        http.DefaultRequestHeaders.Add("X-MilaVik-Version", GalrarelApiClient.ClientVersion);
+        http.DefaultRequestHeaders.Add(ClientProtocol.OfficeHeader, OfficeIdentity.Current.OfficeId);
+        http.DefaultRequestHeaders.Add(ClientProtocol.ProtocolHeader, ClientProtocol.Current.ToString());
+        http.DefaultRequestHeaders.Add(ClientProtocol.VersionHeader, GalrarelApiClient.ClientVersion);
         http.DefaultRequestHeaders.UserAgent.ParseAdd("MilaVik/" + GalrarelApiClient.ClientVersion);
     }
 }

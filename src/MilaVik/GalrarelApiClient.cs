@@ -73,13 +73,13 @@ internal sealed class GalrarelApiClient : IDisposable
         };
         try
         {
-            reqMsg.Headers.Add("X-Galrarel-Office", OfficeIdentity.Current.OfficeId);
-            reqMsg.Headers.Add("X-Galrarel-Protocol", 4.ToString());
-            reqMsg.Headers.Add("X-MilaVik-Version", ClientVersion);
+            reqMsg.Headers.Add(ClientProtocol.OfficeHeader, OfficeIdentity.Current.OfficeId);
+            reqMsg.Headers.Add(ClientProtocol.ProtocolHeader, ClientProtocol.Current.ToString());
+            reqMsg.Headers.Add(ClientProtocol.VersionHeader, ClientVersion);
             // The device header is sent only once DeviceId is set; before enrolment it stays empty
             // and the header is omitted.
             if (!string.IsNullOrWhiteSpace(DeviceId))
-                reqMsg.Headers.Add("X-Galrarel-Device", DeviceId);
+                reqMsg.Headers.Add(ClientProtocol.DeviceHeader, DeviceId);
             reqMsg.Headers.UserAgent.ParseAdd("MilaVik/" + ClientVersion);
 
             // SMS and enrol calls pass no token, so no Authorization header is sent for them.
