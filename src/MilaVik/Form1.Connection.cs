@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using Galrarel.Shared;
 
 namespace MilaVik;
 
@@ -60,7 +61,7 @@ public partial class Form1
 
             // RDP mode without full credentials from the server: try locally remembered values; if
             // still incomplete, ask the user and end this attempt.
-            if (profile.ClientMode == "rdp" && (
+            if (profile.ClientMode == ClientModes.Rdp && (
                 string.IsNullOrWhiteSpace(profile.RdpUser) || string.IsNullOrEmpty(profile.RdpPassword)))
             {
                 var credentials = RdpCredentialFlow.Resolve(profile, _authState);
@@ -83,13 +84,13 @@ public partial class Form1
             UpdateRdpEditButton();
             AddDiagnostic("ACCESS", "Доступ открыт для IP " + profile.AccessIp);
 
-            if (profile.ClientMode == "authorize")
+            if (profile.ClientMode == ClientModes.Authorize)
             {
                 ShowAccessGranted(profile);
                 await FlushDiagnosticsAsync();
                 return;
             }
-            if (profile.ClientMode != "rdp")
+            if (profile.ClientMode != ClientModes.Rdp)
             {
                 throw new ApiException(
                     "UNSUPPORTED_CLIENT_MODE",
@@ -416,7 +417,7 @@ public partial class Form1
     /// </summary>
     private void UpdateRdpEditButton()
     {
-        var isRdpClient = _lastProfile is null || _lastProfile.ClientMode == "rdp";
+        var isRdpClient = _lastProfile is null || _lastProfile.ClientMode == ClientModes.Rdp;
         var canEdit = !string.IsNullOrWhiteSpace(_authState.Token) && !_editRequested && !_editingCredentials &&
             !_savingCredentials && isRdpClient;
         _editRdpButton.Enabled = canEdit;
@@ -469,7 +470,7 @@ public partial class Form1
             // The edit form needs a profile of this office in RDP mode with an employee id, since
             // the save is matched against that id.
             if (profile.OfficeId != OfficeIdentity.Current.OfficeId ||
-                profile.ClientMode != "rdp" || string.IsNullOrEmpty(profile.EmployeeId))
+                profile.ClientMode != ClientModes.Rdp || string.IsNullOrEmpty(profile.EmployeeId))
             {
                 throw new ApiException("INVALID_RESPONSE", "Сервер вернул неверный профиль RDP.", null);
             }
@@ -498,7 +499,7 @@ public partial class Form1
                 {
                     // A placeholder profile in "authorize" mode makes UpdateRdpEditButton disable
                     // editing until a real profile arrives.
-                    _lastProfile = new ConnectResult { ClientMode = "authorize" };
+                    _lastProfile = new ConnectResult { ClientMode = ClientModes.Authorize };
                 }
                 ShowConnectionError(
                     ex is ApiException apiError ? apiError.Code : "RDP_PROFILE_FAILED",
