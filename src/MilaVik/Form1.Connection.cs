@@ -1001,8 +1001,7 @@ public partial class Form1
 
     private static Button CreatePrimaryButton(string text, int width)
     {
-        var button = new Button { Text = text, Size = new Size(width, 38), BackColor = Color.FromArgb(13, 110, 253), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI Semibold", 10F) };
-        return button;
+        return new Button { Text = text, Size = new Size(width, 38), BackColor = Color.FromArgb(13, 110, 253), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI Semibold", 10F) };
     }
 
     private static Button CreateSecondaryButton(string text, int width)

@@ -645,8 +645,7 @@ public partial class Form1 : Form
     {
         SetProgress(3, 100);
         SetCard("ДОСТУП ОТКРЫТ", "Можно работать", "Доступ для IP " + profile.AccessIp + " открыт на " + profile.AccessHours + " ч. Запускайте 1С, браузер или другую нужную программу самостоятельно.");
-        var panel = new Label { Dock = DockStyle.Top, Height = 95, Text = "Доступные каналы: " + string.Join(", ", profile.OpenedChannels) + (profile.Warnings.Length > 0 ? Environment.NewLine + string.Join(Environment.NewLine, profile.Warnings) : "") };
-        _contentPanel.Controls.Add(panel);
+        _contentPanel.Controls.Add(new Label { Dock = DockStyle.Top, Height = 95, Text = "Доступные каналы: " + string.Join(", ", profile.OpenedChannels) + (profile.Warnings.Length > 0 ? Environment.NewLine + string.Join(Environment.NewLine, profile.Warnings) : "") });
         var closeButton = CreatePrimaryButton("Закрыть", 160);
         closeButton.Location = new Point(0, 105);
         closeButton.Click += (_, _) => Close();

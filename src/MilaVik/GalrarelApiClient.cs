@@ -65,8 +65,7 @@ internal sealed class GalrarelApiClient : IDisposable
 
     private async Task<T?> PostAsync<T>(string command, object requestBody, string? bearerToken, CancellationToken cancellationToken)
     {
-        string apiUrl = ApiUrl;
-        string fullUrl = apiUrl + "?" + command;
+        string fullUrl = ApiUrl + "?" + command;
         using var reqMsg = new HttpRequestMessage(HttpMethod.Post, fullUrl)
         {
             Content = JsonContent.Create(requestBody)
