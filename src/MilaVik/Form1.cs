@@ -1,6 +1,4 @@
 using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 
 namespace MilaVik;
 
